@@ -416,23 +416,40 @@ internal static class Schema
 
 	internal const int MaxTerritories = 512;
 
-	internal static readonly HashSet<string> Bools;
+	internal static readonly HashSet<string> Bools = new HashSet<string>(new string[25]
+	{
+		"Enabled", "ProtectionBorderEnabled", "ForceGroundHeight", "ForceBiome", "CustomPaint", "PushAway", "NoBuild", "NoBuildDamage", "NoStructureSupport", "NoPickaxe",
+		"NoInteract", "NoInteractChests", "NoInteractItems", "NoInteractCraftingStation", "NoInteractItemStands", "NoInteractDoors", "NoInteractPortals", "NoAttack", "NoPortals", "NoMonsters",
+		"InfiniteFuel", "InfiniteStamina", "InfiniteEitr", "NoDeathPenalty", "NoItemLoss"
+	}, StringComparer.Ordinal);
 
-	internal static readonly HashSet<string> Removed;
+	internal static readonly HashSet<string> Removed = new HashSet<string>(StringComparer.Ordinal);
 
-	internal static readonly HashSet<string> OwnerFields;
+	internal static readonly HashSet<string> OwnerFields = new HashSet<string>(new string[3] { "Name", "Members", "PushAway" }, StringComparer.Ordinal);
 
-	internal static readonly string[] GroundPaints;
+	internal static readonly string[] GroundPaints = new string[4] { "Grass", "Dirt", "Cultivated", "Paved" };
 
-	internal static readonly Heightmap.Biome[] DefaultOwnerBiomes;
+	internal static readonly Heightmap.Biome[] DefaultOwnerBiomes = new Heightmap.Biome[7]
+	{
+		Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.DeepNorth
+	};
 
-	internal static Heightmap.Biome[] OwnerBiomes;
+	internal static Heightmap.Biome[] OwnerBiomes = DefaultOwnerBiomes;
 
-	internal static readonly HashSet<Heightmap.Biome> Biomes;
+	internal static readonly HashSet<Heightmap.Biome> Biomes = new HashSet<Heightmap.Biome>(Enum.GetValues(typeof(Heightmap.Biome)).Cast<Heightmap.Biome>().Where((Heightmap.Biome b) => b != Heightmap.Biome.None));
 
-	internal static readonly Dictionary<string, (float, float)> Ranges;
+	internal static readonly Dictionary<string, (float, float)> Ranges = new Dictionary<string, (float, float)>(StringComparer.Ordinal)
+	{
+		["Size"] = (1f, WorldLimit),
+		["ProtectionBorderWidth"] = (0f, WorldLimit),
+		["GroundSlopeWidth"] = (0f, WorldLimit),
+		["GroundHeight"] = (-1000f, 1000f),
+		["MaxMembers"] = (0f, MaxTerritories),
+		["Priority"] = (-1000f, 1000f),
+		["MovementSpeedMultiplier"] = (0.1f, 10f)
+	};
 
-	internal static readonly Dictionary<string, string> Defaults;
+	internal static readonly Dictionary<string, string> Defaults = MakeDefaults();
 
 	internal static Heightmap.Biome[] ParseOwnerBiomes(string list, out List<string> invalid)
 	{

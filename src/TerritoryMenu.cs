@@ -278,7 +278,7 @@ namespace Territory
             if (_tab == 1 || _tab == 3) return key + "|" + string.Join(",", TerritoryState.Online.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
             return key;
         }
-        internal static void Refresh(bool force = false)
+        internal static void Refresh(bool redraw = false)
         {
             if (!IsOpen || _content == null || _scroll == null || _root == null) return;
             Land land = TerritoryState.Get(_id);
@@ -288,7 +288,7 @@ namespace Territory
             if (_tab == 3 && !TerritoryState.LocalAdmin) _tab = 0;
             if (Tabs.Count > 3) Tabs[3].gameObject.SetActive(TerritoryState.LocalAdmin);
             string stateKey = StateKey(land);
-            if (!force && stateKey == _stateKey) return;
+            if (!redraw && stateKey == _stateKey) return;
             _stateKey = stateKey;
 
             GameObject current = EventSystem.current?.currentSelectedGameObject;

@@ -194,6 +194,7 @@ namespace Territory
                 // (avoids a needless network broadcast on save/dev reload).
                 if (TerritoryState.SignatureOf(loaded) == TerritoryState.Signature && TerritoryState.Lands.Count > 0) return;
                 TerritoryState.Apply(loaded); Broadcast();
+                TerritoryPlugin.Log.LogInfo("Territories loaded: " + loaded.Count + ".");
             }
             catch (Exception error) { TerritoryPlugin.Log.LogError("CFG reload rejected; existing territories kept. " + error.Message); }
         }

@@ -265,6 +265,11 @@ namespace Territory
         }
     }
 
+    static class AutoPickup
+    {
+        internal static bool Active;
+    }
+
     // Marks the local player's auto-pickup while it runs.
     [HarmonyPatch(typeof(Player), "AutoPickup")]
     static class Player_AutoPickup_Scope
