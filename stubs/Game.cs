@@ -164,10 +164,11 @@ public class ArmorStand : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public bool UseItem(Humanoid user, ItemDrop.ItemData item) => true;
 }
 
-public class Door : MonoBehaviour
+public class Door : MonoBehaviour, Interactable
 {
     public bool m_open;
     [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid character, bool hold, bool alt) { m_open = !m_open; return true; }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class TeleportWorld : MonoBehaviour
