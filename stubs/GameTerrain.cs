@@ -173,8 +173,10 @@ public class Heightmap : MonoBehaviour
         if (immediate) Regenerate();
         else m_regenerateTime = Time.time + delay;
     }
+    // The biome of the built map's corner nearest the point (the game weighs its four corner biomes).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Biome GetBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point.x, point.z);
+    public Biome GetBiome(Vector3 point) =>
+        m_cornerBiomeList[(point.x >= transform.position.x ? 1 : 0) + (point.z >= transform.position.z ? 2 : 0)];
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveBiome(Biome biome) => m_cornerBiomeList.Any(corner => (corner & biome) != 0);
 
