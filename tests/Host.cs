@@ -13,7 +13,7 @@ namespace Tests;
 static class Host
 {
     internal const string HostId = "Steam_76561198000000001", GuestId = "Steam_76561198000000002", OtherId = "Steam_76561198000000003";
-    internal static readonly string Config = Path.Combine(Path.GetTempPath(), "territory-tests-" + Environment.ProcessId);
+    internal static readonly string Config = Path.Combine(Path.GetTempPath(), "territory-tests-" + Guid.NewGuid().ToString("N"));
     internal static string Folder => Path.Combine(Config, "Territory");
     internal static readonly StringBuilder Log = new();
     internal static TerritoryPlugin Plugin;
