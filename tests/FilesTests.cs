@@ -13,19 +13,13 @@ public class FilesTests
     static string F(string name) => Path.Combine(Host.Folder, name + ".cfg");
     static string Ids => string.Join(",", TerritoryState.Lands.Select(l => l.ID));
     static int Loads => Host.Log.ToString().Split("Territories loaded").Length - 1;
-    // Real time matters for the watchers: 0.1 s of frames and 0.1 s of sleep a step, bounded.
-    static bool Wait(Func<bool> done, int tenths = 40)
-    {
-        for (int i = 0; i < tenths && !done(); i++) { Engine.Run(0.1f); Thread.Sleep(100); }
-        return done();
-    }
     // Edits the plug-in's .cfg until done; an edit within a second of a reload is dropped by design, so it is retried.
     static bool Edit(Func<bool> done, params (string key, string value)[] edits)
     {
         for (int i = 0; i < 3; i++)
         {
             File.WriteAllLines(PluginCfg, File.ReadAllLines(PluginCfg).Select(l => edits.FirstOrDefault(e => l.StartsWith(e.key + " =")) is var e && e.key != null ? e.key + " = " + e.value : l));
-            if (Wait(done, 20)) return true;
+            if (Host.Wait(done, 20)) return true;
         }
         return false;
     }
@@ -109,16 +103,16 @@ public class FilesTests
         for (int i = 1; i <= 4; i++) { File.WriteAllText(F("b"), Host.Cfg("b", "Size = " + (10 * i), 300)); Thread.Sleep(150); }
         Engine.Run(0.6f);
         Assert.Equal("a", Ids);
-        Assert.True(Wait(() => Ids == "a,b"));
+        Assert.True(Host.Wait(() => Ids == "a,b"));
         Engine.Run(0.5f);
         Assert.Equal((2, 40f), (Loads, TerritoryState.Get("b").Number("Size")));
         File.WriteAllText(F("b"), Host.Cfg("b", "Size = 40", 300));
-        Wait(() => false, 16);
+        Host.Wait(() => false, 16);
         Assert.Equal(2, Loads);
         File.Move(F("b"), F("c"));
-        Assert.True(Wait(() => TerritoryState.Get("b")?.FilePath == F("c")));
+        Assert.True(Host.Wait(() => TerritoryState.Get("b")?.FilePath == F("c")));
         File.Delete(F("c"));
-        Assert.True(Wait(() => Ids == "a"));
+        Assert.True(Host.Wait(() => Ids == "a"));
         Assert.Equal(4, Loads);
     }
 
@@ -159,12 +153,7 @@ public class FilesTests
     {
         try
         {
-            Host.Files(("home", Host.Cfg("home", $"OwnerID = {Host.GuestId}; ForceBiome = true; CustomPaint = true")));
-            Host.Start();
-            string snapshot = TerritoryPlugin.StateSync.Value;
-            Host.Local(Host.GuestId);
-            Host.Start(server: false);
-            TerritoryPlugin.StateSync.Value = snapshot;
+            Host.Client(Host.GuestId, Host.Snapshot(new[] { ("home", Host.Cfg("home", $"OwnerID = {Host.GuestId}; ForceBiome = true; CustomPaint = true")) }));
             API.IsLoaded = true;
             API.LockedBiomes.Add(Heightmap.Biome.Meadows);
             OpenMenu("home", 2);

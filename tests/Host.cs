@@ -79,6 +79,30 @@ static class Host
         Player = null;
     }
 
+    /// What a listen server publishes for these territory files.
+    internal static string Snapshot((string name, string text)[] files, bool player = true)
+    {
+        Local(HostId);
+        Files(files);
+        Start(player: player);
+        return TerritoryPlugin.StateSync.Value;
+    }
+
+    /// A client world whose local user is id, with the server's snapshot received as ServerSync delivers it.
+    internal static void Client(string id, string snapshot, Vector3? at = null)
+    {
+        Local(id);
+        Start(server: false, at: at);
+        TerritoryPlugin.StateSync.Value = snapshot;
+    }
+
+    /// Real time matters for the file watchers: 0.1 s of frames and 0.1 s of sleep a step, bounded.
+    internal static bool Wait(Func<bool> done, int tenths = 40)
+    {
+        for (int i = 0; i < tenths && !done(); i++) { Engine.Run(0.1f); Thread.Sleep(100); }
+        return done();
+    }
+
     /// Moves the local player and lets the runtime's presence check run.
     internal static void Walk(Vector3 to)
     {

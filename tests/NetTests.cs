@@ -30,11 +30,6 @@ public class NetTests
 
     static string Sent((string method, object[] args) call) => call.method + ":" + string.Join(",", call.args);
 
-    static void WaitFor(Func<bool> done)
-    {
-        for (int i = 0; i < 60 && !done(); i++) { Engine.RunFrame(); Thread.Sleep(50); }
-    }
-
     static string Owned => Host.Cfg("a", $"OwnerID = {Host.GuestId}; Members = {Host.OtherId}");
 
     [Fact]
@@ -53,7 +48,7 @@ public class NetTests
         ZNet.instance.Disconnect(guest);
         Assert.Equal($"1:{Host.HostId}=Host*,{Host.OtherId}=Other", Decode(Snap));
         File.WriteAllText(Path.Combine(Host.Folder, "b.cfg"), Host.Cfg("b", x: 300));
-        WaitFor(() => Decode(Snap).StartsWith("2:"));
+        Host.Wait(() => Decode(Snap).StartsWith("2:"));
         Assert.Equal($"2:{Host.HostId}=Host*,{Host.OtherId}=Other", Decode(Snap));
     }
 

@@ -13,15 +13,13 @@ public class RulesTests : IDisposable
     // The server's snapshot of these territory files, as a client receives it.
     static string Snapshot(params (string, string)[] files)
     {
-        Host.Local(Host.HostId); Host.Files(files); Host.Start(player: false);
-        return TerritoryPlugin.StateSync.Value;
+        return Host.Snapshot(files, player: false);
     }
 
     // A non-admin client (the guest) at a point, with the server's snapshot delivered.
     static Player Guest(Vector3 at, string snapshot)
     {
-        Host.Local(Host.GuestId); Host.Start(server: false, at: at);
-        TerritoryPlugin.StateSync.Value = snapshot;
+        Host.Client(Host.GuestId, snapshot, at);
         Engine.Run(0.6f);
         Assert.False(TerritoryState.LocalAdmin);
         return Host.Player;

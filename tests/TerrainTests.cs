@@ -169,10 +169,7 @@ public class TerrainTests : IDisposable
             Click("Tab2");
             Click("NextBiome");
             Assert.True(Apply);
-            string snapshot = TerritoryPlugin.StateSync.Value;
-            Host.Local(Host.GuestId);
-            Host.Start(false, at);
-            TerritoryPlugin.StateSync.Value = snapshot;
+            Host.Client(Host.GuestId, TerritoryPlugin.StateSync.Value, at);
             TerritoryMenu.Open("k");
             Click("Tab2");
             Click("NextBiome");

@@ -22,22 +22,14 @@ public class WorldTests : IDisposable
     static readonly string Owned = "OwnerID = " + Host.GuestId + "; ForceGroundHeight = true; ForceBiome = true; CustomPaint = true";
 
     /// The state a listen server publishes for these files.
-    static string Snapshot(params (string, string)[] files)
-    {
-        Host.Local(Host.HostId);
-        Host.Files(files);
-        Host.Start();
-        return TerritoryPlugin.StateSync.Value;
-    }
+    static string Snapshot(params (string, string)[] files) => Host.Snapshot(files);
 
     /// A client whose local user is id, connected to a server peer, that has received the snapshot.
     static ZNetPeer Client(string id, Vector3 at, string snapshot)
     {
-        Host.Local(id);
-        Host.Start(server: false, at: at);
+        Host.Client(id, snapshot, at);
         var server = new ZNetPeer("server");
         ZNet.instance.OnNewConnection(server);
-        TerritoryPlugin.StateSync.Value = snapshot;
         Engine.Run(0.1f);
         return server;
     }
