@@ -12,10 +12,10 @@ namespace Territory;
 static class HeightmapBuilder_Build_CornerBiomes
 {
     /// <summary>
-    /// Builder queries read natural biomes, so the corners start natural and only claimed corners
-    /// are swapped below.
+    /// Builder queries read natural biomes and ground, so the corners start natural and only claimed
+    /// corners are swapped below, and ApplyModifiers blends the forced ground once.
     /// </summary>
-    static void Prefix() { NaturalTerrain.EnterBiome(); }
+    static void Prefix() { NaturalTerrain.EnterBiome(); NaturalTerrain.EnterGround(); }
     static void Postfix(HeightmapBuilder.HMBuildData data)
     {
         // Builder data may be missing or hold fewer than four corners; then nothing is overridden.
@@ -36,7 +36,7 @@ static class HeightmapBuilder_Build_CornerBiomes
     /// <summary>
     /// The finalizer runs even when Build throws, so the nesting count cannot stay raised.
     /// </summary>
-    static void Finalizer() { NaturalTerrain.ExitBiome(); }
+    static void Finalizer() { NaturalTerrain.ExitBiome(); NaturalTerrain.ExitGround(); }
 }
 
 // Biome queries prefer the forced land; other territory space reads its sector, unclaimed space stays natural.

@@ -205,7 +205,7 @@ public class TerrainTests : IDisposable
         Assert.Equal((20f, N(511)), (Ground(510, 0), Ground(511, 0)));
         var map = Map(0, 0);
         Assert.Equal((20f, N(20)), (H(map, 42, 32), H(map, 52, 32)));
-        Assert.InRange(H(map, 47, 32), 20.5f, N(15) - 0.5f);
+        Assert.Equal(Ground(15, 0), H(map, 47, 32), 3);
     }
 
     [Fact]
