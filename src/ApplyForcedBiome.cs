@@ -7,7 +7,7 @@ namespace Territory;
 
 // Forced-biome pipeline: every biome query prefers the land that claims it; unclaimed space stays natural.
 
-// Corner biomes of a built map take the forced sector wherever one claims the corner.
+// Corner biomes of a built map take the forced sector's biome wherever one claims the corner.
 [HarmonyPatch(typeof(HeightmapBuilder), nameof(HeightmapBuilder.Build))]
 static class HeightmapBuilder_Build_CornerBiomes
 {
@@ -30,7 +30,7 @@ static class HeightmapBuilder_Build_CornerBiomes
             BiomeSector sector = ForcedBiome.Sector(
                 center.x + ((i % 2) == 1 ? extent : 0),
                 center.z + (i >= 2 ? extent : 0));
-            if (sector != null) data.m_cornerBiomes[i] = sector;
+            if (sector != null) data.m_cornerBiomes[i] = sector.Biome;
         }
     }
     /// <summary>

@@ -81,7 +81,7 @@ public class HeightmapBuilder
         public Vector3 m_center;
         public int m_width;
         public float m_scale;
-        public BiomeSector[] m_cornerBiomes = new BiomeSector[4];
+        public Heightmap.Biome[] m_cornerBiomes = new Heightmap.Biome[4];
         public List<float> m_baseHeights = new();
     }
 
@@ -94,7 +94,7 @@ public class HeightmapBuilder
         float extent = data.m_width * data.m_scale;
         Vector3 origin = data.m_center - new Vector3(extent / 2f, 0f, extent / 2f);
         for (int i = 0; i < 4; i++)
-            data.m_cornerBiomes[i] = world.GetBiomeSector(origin.x + (i % 2 == 1 ? extent : 0f), origin.z + (i >= 2 ? extent : 0f));
+            data.m_cornerBiomes[i] = world.GetBiomeSector(origin.x + (i % 2 == 1 ? extent : 0f), origin.z + (i >= 2 ? extent : 0f)).Biome;
         data.m_baseHeights.Clear();
         for (int y = 0; y <= data.m_width; y++)
             for (int x = 0; x <= data.m_width; x++)
@@ -190,7 +190,7 @@ public class Heightmap : MonoBehaviour
             HeightmapBuilder.Build(m_buildData);
         }
         m_cornerBiomeList.Clear();
-        m_cornerBiomeList.AddRange(m_buildData.m_cornerBiomes.Select(sector => sector.Biome));
+        m_cornerBiomeList.AddRange(m_buildData.m_cornerBiomes);
         ApplyModifiers();
         RebuildRenderMesh();
         UpdateCornerDepths();
