@@ -1,5 +1,5 @@
 using System.Linq;
-using Symbol = Splatform.PlatformManager;
+using Splatform;
 
 namespace Territory;
 
@@ -11,7 +11,7 @@ internal static class Identity {
     // "Steam_".
     if (raw.Length == 0) return "";
     if (raw.All(char.IsDigit)) raw = "Steam_" + raw;
-    if (raw.Length > 128 || !Splatform.PlatformUserID.TryParse(raw, out Splatform.PlatformUserID id))
+    if (raw.Length > 128 || !PlatformUserID.TryParse(raw, out PlatformUserID id))
       throw new System.FormatException($"Invalid platform user ID: {raw}");
     return id.ToString();
   }
@@ -19,6 +19,6 @@ internal static class Identity {
   /// <summary>
   /// Empty when no platform or local user is available.
   /// </summary>
-  internal static string Local => Symbol.DistributionPlatform?.LocalUser == null ? ""
-    : Symbol.DistributionPlatform.LocalUser!.PlatformUserID.ToString();
+  internal static string Local => PlatformManager.DistributionPlatform?.LocalUser == null ? ""
+    : PlatformManager.DistributionPlatform.LocalUser.PlatformUserID.ToString();
 }
