@@ -66,8 +66,7 @@ internal sealed class Land
 	{
 		get
 		{
-			var tempDictionary = Values;
-			IEnumerable<KeyValuePair<string, string>> source = tempDictionary.OrderBy((KeyValuePair<string, string> p) => p.Key, StringComparer.Ordinal);
+			IEnumerable<KeyValuePair<string, string>> source = Values.OrderBy((KeyValuePair<string, string> p) => p.Key, StringComparer.Ordinal);
 			return $"{ID}\t{FilePath}\t{string.Join("\t", source.Select((KeyValuePair<string, string> p) => p.Key + "=" + p.Value))}";
 		}
 	}
@@ -78,10 +77,10 @@ internal sealed class Land
 	/// </summary>
 	internal bool Contains(Vector3 pos, bool main = false)
 	{
-		var num = (main ? HalfSize : OuterHalfSize);
-		if (Math.Abs(pos.x - Center.x) <= num)
+		var half = (main ? HalfSize : OuterHalfSize);
+		if (Math.Abs(pos.x - Center.x) <= half)
 		{
-			return Math.Abs(pos.z - Center.z) <= num;
+			return Math.Abs(pos.z - Center.z) <= half;
 		}
 		return false;
 	}
@@ -135,8 +134,8 @@ internal sealed class Land
 	/// </summary>
 	internal bool GroundAt(float x, float z, float natural, out float height)
 	{
-		float num = Math.Max(0f, Math.Abs(x - Center.x) - HalfSize);
-		float num2 = Math.Max(0f, Math.Abs(z - Center.z) - HalfSize);
+		float dx = Math.Max(0f, Math.Abs(x - Center.x) - HalfSize);
+		float dz = Math.Max(0f, Math.Abs(z - Center.z) - HalfSize);
 		// Height starts as the natural value so callers can use it even on a false return. A false
 		// return means the land does not change ground there.
 		height = natural;
@@ -144,9 +143,9 @@ internal sealed class Land
 		{
 			return false;
 		}
-		float num3 = Number("GroundHeight");
-		height = num3;
-		if (num <= 0f && num2 <= 0f)
+		float forced = Number("GroundHeight");
+		height = forced;
+		if (dx <= 0f && dz <= 0f)
 		{
 			return true;
 		}
@@ -159,16 +158,16 @@ internal sealed class Land
 		// Distance is measured from the nearest point of the inner square, so corners blend
 		// radially. With SlopeWidth 10 and offsets 6 and 8 beyond HalfSize, t = 10/10 = 1 and the
 		// point is outside the slope.
-		float num4 = (float)Math.Sqrt(num * num + num2 * num2) / SlopeWidth;
-		if (num4 >= 1f)
+		float t = (float)Math.Sqrt(dx * dx + dz * dz) / SlopeWidth;
+		if (t >= 1f)
 		{
 			return false;
 		}
 		// Smoothstep of the normalized distance: s=0 at the inner edge keeps the forced height,
 		// s=1 at the slope's outer edge gives back natural ground. With GroundHeight 36, natural
 		// 40 and s=0.5 (t=0.5), height = 36 + 4*0.5 = 38.
-		float num5 = num4 * num4 * (3f - 2f * num4);
-		height = num3 + (natural - num3) * num5;
+		float s = t * t * (3f - 2f * t);
+		height = forced + (natural - forced) * s;
 		return true;
 	}
 
@@ -195,7 +194,7 @@ internal sealed class Land
 
 	internal static bool ValidName(string name)
 	{
-		if (!string.IsNullOrWhiteSpace(name) && name.Trim().Length <= 24)
+		if (!string.IsNullOrWhiteSpace(name) && name.Trim().Length <= MaxName)
 		{
 			return !name.Any((char c) => char.IsControl(c) || c == '<' || c == '>');
 		}
@@ -264,29 +263,29 @@ internal sealed class Land
 			Values[@default.Key] = text;
 			if (Schema.Bools.Contains(@default.Key))
 			{
-				if (!bool.TryParse(text, out var result))
+				if (!bool.TryParse(text, out var on))
 				{
 					throw new FormatException(@default.Key + " must be true or false.");
 				}
-				if (result)
+				if (on)
 				{
 					Flags.Add(@default.Key);
 				}
-				Values[@default.Key] = result ? "true" : "false";
+				Values[@default.Key] = on ? "true" : "false";
 			}
-			else if (Schema.Ranges.TryGetValue(@default.Key, out (float, float) value))
+			else if (Schema.Ranges.TryGetValue(@default.Key, out (float, float) range))
 			{
-				if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2) || float.IsNaN(result2) || float.IsInfinity(result2) || result2 < value.Item1 || result2 > value.Item2)
+				if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) || float.IsNaN(number) || float.IsInfinity(number) || number < range.Item1 || number > range.Item2)
 				{
 					throw new FormatException(@default.Key + " is outside its allowed range.");
 				}
 				// MaxMembers and Priority pass the float range check but must also be whole
 				// numbers. For example, 2.5 is rejected.
-				if ((@default.Key == "MaxMembers" || @default.Key == "Priority") && result2 != Math.Truncate(result2))
+				if ((@default.Key == "MaxMembers" || @default.Key == "Priority") && number != Math.Truncate(number))
 				{
 					throw new FormatException(@default.Key + " must be an integer.");
 				}
-				Numbers[@default.Key] = result2;
+				Numbers[@default.Key] = number;
 			}
 		}
 		// This runs after the defaults loop, so every schema key is present and only keys outside
@@ -300,20 +299,20 @@ internal sealed class Land
 		}
 		// An over-long name is cut rather than rejected. ValidName then checks what is left, which
 		// may be blank or contain markup characters.
-		if (Name.Length > 24)
+		if (Name.Length > MaxName)
 		{
-			Values["Name"] = Name.Substring(0, 24).Trim();
+			Values["Name"] = Name.Substring(0, MaxName).Trim();
 		}
 		if (!ValidName(Name))
 		{
-			throw new FormatException("Name must contain 1-" + 24 + " plain text characters.");
+			throw new FormatException("Name must contain 1-" + MaxName + " plain text characters.");
 		}
-		string[] array = Values["Coordinates"].Split(new char[1] { ',' });
-		if (array.Length != 2 || !float.TryParse(array[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var result3) || !float.TryParse(array[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var result4) || float.IsNaN(result3) || float.IsNaN(result4) || float.IsInfinity(result3) || float.IsInfinity(result4) || Math.Abs(result3) > 20000f || Math.Abs(result4) > 20000f)
+		string[] coordinates = Values["Coordinates"].Split(new char[1] { ',' });
+		if (coordinates.Length != 2 || !float.TryParse(coordinates[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) || !float.TryParse(coordinates[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var z) || float.IsNaN(x) || float.IsNaN(z) || float.IsInfinity(x) || float.IsInfinity(z) || Math.Abs(x) > Schema.WorldLimit || Math.Abs(z) > Schema.WorldLimit)
 		{
-			throw new FormatException("Coordinates must be finite X, Z values within +/-" + 20000f + " meters.");
+			throw new FormatException("Coordinates must be finite X, Z values within +/-" + Schema.WorldLimit + " meters.");
 		}
-		Center = new Vector3(result3, 0f, result4);
+		Center = new Vector3(x, 0f, z);
 		Owner = Identity.Normalize(Values["OwnerID"]);
 		Values["OwnerID"] = Owner;
 		Members = new HashSet<string>(from s in Values["Members"].Split(new char[1] { ',' })
@@ -329,22 +328,21 @@ internal sealed class Land
 		}
 		Values["Members"] = string.Join(", ", Members.OrderBy((string s) => s, StringComparer.Ordinal));
 		KnownNames = new Dictionary<string, string>(StringComparer.Ordinal);
-		string[] obj = Values["KnownNames"].Split(new char[1] { ',' });
-		foreach (string text2 in obj)
+		foreach (string entry in Values["KnownNames"].Split(new char[1] { ',' }))
 		{
-			int num = text2.IndexOf(':');
+			int colon = entry.IndexOf(':');
 			// Entries with no colon, or with nothing before the colon, are skipped silently, and
 			// an id that fails to normalize is skipped too. A bad KnownNames entry never makes
 			// validation fail.
-			if (num <= 0)
+			if (colon <= 0)
 			{
 				continue;
 			}
-			string cleanName = CleanName(text2.Substring(num + 1));
-			string text3;
+			string cleanName = CleanName(entry.Substring(colon + 1));
+			string id;
 			try
 			{
-				text3 = Identity.Normalize(text2.Substring(0, num));
+				id = Identity.Normalize(entry.Substring(0, colon));
 			}
 			catch (FormatException)
 			{
@@ -352,17 +350,17 @@ internal sealed class Land
 			}
 			// Names are kept only for the owner or current members. Entries for removed members
 			// drop out when the list is rebuilt.
-			if (cleanName.Length > 0 && (text3 == Owner || Members.Contains(text3)))
+			if (cleanName.Length > 0 && (id == Owner || Members.Contains(id)))
 			{
-				KnownNames[text3] = cleanName;
+				KnownNames[id] = cleanName;
 			}
 		}
 		Values["KnownNames"] = Land.FormatNames(KnownNames);
-		if (!Enum.TryParse<Heightmap.Biome>(Values["Biome"], ignoreCase: true, out var result5) || !Schema.Biomes.Contains(result5))
+		if (!Enum.TryParse<Heightmap.Biome>(Values["Biome"], ignoreCase: true, out var biome) || !Schema.Biomes.Contains(biome))
 		{
 			throw new FormatException("Invalid Biome.");
 		}
-		Biome = result5;
+		Biome = biome;
 		if (!Schema.GroundPaints.Contains(Values["GroundPaint"]))
 		{
 			throw new FormatException("Invalid GroundPaint.");
@@ -394,14 +392,14 @@ internal sealed class Land
 		{
 			ID = pkg.ReadString()
 		};
-		int num = pkg.ReadInt();
+		int count = pkg.ReadInt();
 		// The count is checked against the schema size before reading, so a corrupt or hostile
 		// package cannot ask for an unbounded loop. A duplicate key makes Dictionary.Add throw.
-		if (num < 0 || num > Schema.Defaults.Count)
+		if (count < 0 || count > Schema.Defaults.Count)
 		{
 			throw new FormatException("Invalid settings count.");
 		}
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < count; i++)
 		{
 			land.Values.Add(pkg.ReadString(), pkg.ReadString());
 		}
@@ -453,31 +451,30 @@ internal static class Schema
 
 	internal static Heightmap.Biome[] ParseOwnerBiomes(string list, out List<string> invalid)
 	{
-		List<Heightmap.Biome> list2 = new List<Heightmap.Biome>();
+		List<Heightmap.Biome> biomes = new List<Heightmap.Biome>();
 		invalid = new List<string>();
-		string[] array = list.Split(new char[1] { ',' });
-		foreach (string text in array)
+		foreach (string item in list.Split(new char[1] { ',' }))
 		{
-			string text2 = text.Trim();
-			if (text2.Length == 0)
+			string name = item.Trim();
+			if (name.Length == 0)
 			{
 				continue;
 			}
 			// Only letter-only names are accepted, because Enum.TryParse also takes numeric
 			// strings. Duplicates are kept once and the first order is preserved.
-			if (text2.All(char.IsLetter) && Enum.TryParse<Heightmap.Biome>(text2, ignoreCase: true, out var result) && DefaultOwnerBiomes.Contains(result))
+			if (name.All(char.IsLetter) && Enum.TryParse<Heightmap.Biome>(name, ignoreCase: true, out var biome) && DefaultOwnerBiomes.Contains(biome))
 			{
-				if (!list2.Contains(result))
+				if (!biomes.Contains(biome))
 				{
-					list2.Add(result);
+					biomes.Add(biome);
 				}
 			}
 			else
 			{
-				invalid.Add(text2);
+				invalid.Add(name);
 			}
 		}
-		return list2.ToArray();
+		return biomes.ToArray();
 	}
 
 	private static Dictionary<string, string> MakeDefaults()
@@ -533,25 +530,25 @@ internal static class TerritoryMap
 	internal static void ShowName(Land land)
 	{
 		Minimap instance = Minimap.instance;
-		TMPro.TMP_Text val = instance?.m_biomeNameSmall;
-		RawImage val2 = instance?.m_mapImageSmall;
-		if (val == null || val2 == null)
+		TMPro.TMP_Text biomeName = instance?.m_biomeNameSmall;
+		RawImage image = instance?.m_mapImageSmall;
+		if (biomeName == null || image == null)
 		{
 			return;
 		}
 		// The label is rebuilt whenever the minimap image is recreated, because the old label was
 		// parented to the previous object.
-		if (_image != val2 || _name == null)
+		if (_image != image || _name == null)
 		{
 			ResetName();
-			_image = val2;
+			_image = image;
 			GameObject gameObject = new GameObject("Territory Name", typeof(RectTransform));
 			gameObject.SetActive(value: false);
-			gameObject.transform.SetParent(val2.transform, worldPositionStays: false);
+			gameObject.transform.SetParent(image.transform, worldPositionStays: false);
 			TextMeshProUGUI textMeshProUGUI = gameObject.AddComponent<TextMeshProUGUI>();
-			textMeshProUGUI.font = val.font;
-			textMeshProUGUI.fontSize = val.fontSize;
-			textMeshProUGUI.fontStyle = val.fontStyle;
+			textMeshProUGUI.font = biomeName.font;
+			textMeshProUGUI.fontSize = biomeName.fontSize;
+			textMeshProUGUI.fontStyle = biomeName.fontStyle;
 			textMeshProUGUI.raycastTarget = false;
 			textMeshProUGUI.richText = false;
 			textMeshProUGUI.color = TerritoryText.Lime;
@@ -562,7 +559,7 @@ internal static class TerritoryMap
 			rectTransform.anchorMin = new Vector2(0f, 1f);
 			rectTransform.anchorMax = new Vector2(1f, 1f);
 			rectTransform.pivot = new Vector2(0f, 1f);
-			rectTransform.offsetMin = new Vector2(8f, -val.fontSize * 1.4f - 6f);
+			rectTransform.offsetMin = new Vector2(8f, -biomeName.fontSize * 1.4f - 6f);
 			rectTransform.offsetMax = new Vector2(-8f, -6f);
 			_name = textMeshProUGUI;
 		}
@@ -601,8 +598,8 @@ internal static class TerritoryMap
 			_texture = instance.m_mapTexture;
 		}
 		int width = _texture.width;
-		bool flag;
-		bool flag2;
+		bool textureChanged;
+		bool heightsChanged;
 		// Pixels painted last time are restored first, so lands that were moved or disabled leave
 		// no marks. The key packs a pixel as y*width + x.
 		foreach (KeyValuePair<int, Color> original in Originals)
@@ -618,24 +615,24 @@ internal static class TerritoryMap
 		}
 		// Apply is also needed when the only change is a restore, so these flags count pixels that
 		// were restored.
-		flag = Originals.Count > 0;
-		flag2 = OriginalHeights.Count > 0;
+		textureChanged = Originals.Count > 0;
+		heightsChanged = OriginalHeights.Count > 0;
 		Originals.Clear();
 		OriginalHeights.Clear();
 		if (TerritoryPlugin.ShowOnMap.Value)
 		{
 			foreach (Land item in TerritoryState.Lands.Where((Land t) => t.Enabled))
 			{
-				int num = Utils.RoundToInt(item.Center.x / instance.m_pixelSize + instance.m_textureSize / 2);
-				int num2 = Utils.RoundToInt(item.Center.z / instance.m_pixelSize + instance.m_textureSize / 2);
-				int num3 = Mathf.CeilToInt(item.OuterHalfSize / instance.m_pixelSize);
-				int num4 = Mathf.CeilToInt(item.HalfSize / instance.m_pixelSize);
+				int centerX = Utils.RoundToInt(item.Center.x / instance.m_pixelSize + instance.m_textureSize / 2);
+				int centerZ = Utils.RoundToInt(item.Center.z / instance.m_pixelSize + instance.m_textureSize / 2);
+				int outer = Mathf.CeilToInt(item.OuterHalfSize / instance.m_pixelSize);
+				int inner = Mathf.CeilToInt(item.HalfSize / instance.m_pixelSize);
 				// The height texture is written only when its width matches the map texture,
 				// because the same pixel key is used for both.
-				bool flag3 = item.On("ForceGroundHeight") && _heights != null && _heights.width == width;
-				for (int i = Mathf.Max(0, num2 - num3); i <= Mathf.Min(width - 1, num2 + num3); i++)
+				bool paintHeights = item.On("ForceGroundHeight") && _heights != null && _heights.width == width;
+				for (int i = Mathf.Max(0, centerZ - outer); i <= Mathf.Min(width - 1, centerZ + outer); i++)
 				{
-					for (int j = Mathf.Max(0, num - num3); j <= Mathf.Min(width - 1, num + num3); j++)
+					for (int j = Mathf.Max(0, centerX - outer); j <= Mathf.Min(width - 1, centerX + outer); j++)
 					{
 						int key = i * width + j;
 						// Only the first original is saved, because overlapping lands would
@@ -645,8 +642,8 @@ internal static class TerritoryMap
 							Originals[key] = _texture.GetPixel(j, i);
 						}
 						_texture.SetPixel(j, i, Color.black);
-						flag = true;
-						if (!flag3 || Math.Abs(j - num) > num4 || Math.Abs(i - num2) > num4)
+						textureChanged = true;
+						if (!paintHeights || Math.Abs(j - centerX) > inner || Math.Abs(i - centerZ) > inner)
 						{
 							continue;
 						}
@@ -657,16 +654,16 @@ internal static class TerritoryMap
 						// The red channel carries the forced ground height for the inner square
 						// only.
 						_heights.SetPixel(j, i, new Color(item.Number("GroundHeight"), 0f, 0f, 1f));
-						flag2 = true;
+						heightsChanged = true;
 					}
 				}
 			}
 		}
-		if (flag)
+		if (textureChanged)
 		{
 			_texture.Apply();
 		}
-		if (flag2)
+		if (heightsChanged)
 		{
 			_heights.Apply();
 		}
@@ -740,26 +737,26 @@ internal static class MapHover
 
 	internal static void Refresh(Minimap map)
 	{
-		TMPro.TMP_Text val = map.m_biomeNameLarge;
-		if (val == null)
+		TMPro.TMP_Text biomeName = map.m_biomeNameLarge;
+		if (biomeName == null)
 		{
 			return;
 		}
-		if (_source != val || _label == null)
+		if (_source != biomeName || _label == null)
 		{
 			Reset();
-			_source = val;
+			_source = biomeName;
 			GameObject gameObject = new GameObject("Territory Map Info", typeof(RectTransform));
 			gameObject.SetActive(value: false);
-			gameObject.transform.SetParent(val.transform, worldPositionStays: false);
+			gameObject.transform.SetParent(biomeName.transform, worldPositionStays: false);
 			TextMeshProUGUI textMeshProUGUI = gameObject.AddComponent<TextMeshProUGUI>();
-			textMeshProUGUI.font = val.font;
-			textMeshProUGUI.fontSize = val.fontSize;
-			textMeshProUGUI.fontStyle = val.fontStyle;
+			textMeshProUGUI.font = biomeName.font;
+			textMeshProUGUI.fontSize = biomeName.fontSize;
+			textMeshProUGUI.fontStyle = biomeName.fontStyle;
 			textMeshProUGUI.raycastTarget = false;
 			textMeshProUGUI.richText = true;
 			textMeshProUGUI.color = TerritoryText.Lime;
-			textMeshProUGUI.horizontalAlignment = val.horizontalAlignment;
+			textMeshProUGUI.horizontalAlignment = biomeName.horizontalAlignment;
 			textMeshProUGUI.verticalAlignment = VerticalAlignmentOptions.Top;
 			textMeshProUGUI.textWrappingMode = TextWrappingModes.NoWrap;
 			textMeshProUGUI.overflowMode = TextOverflowModes.Overflow;
@@ -784,15 +781,15 @@ internal static class MapHover
 			_label.text = Describe(land);
 			_shown = land;
 		}
-		RectTransform rectTransform = val.rectTransform;
-		RectTransform rectTransform2 = _label.rectTransform;
-		rectTransform2.anchorMin = (rectTransform2.anchorMax = rectTransform.pivot);
-		rectTransform2.pivot = new Vector2(rectTransform.pivot.x, 1f);
-		rectTransform2.sizeDelta = new Vector2(rectTransform.rect.width, val.fontSize * 4f);
+		RectTransform biomeRect = biomeName.rectTransform;
+		RectTransform labelRect = _label.rectTransform;
+		labelRect.anchorMin = (labelRect.anchorMax = biomeRect.pivot);
+		labelRect.pivot = new Vector2(biomeRect.pivot.x, 1f);
+		labelRect.sizeDelta = new Vector2(biomeRect.rect.width, biomeName.fontSize * 4f);
 		// The label is placed just under the biome text's rendered bottom edge, or at the pivot
 		// when that text is empty.
-		float y = ((val.text.Length > 0) ? val.textBounds.min.y : 0f);
-		rectTransform2.anchoredPosition = new Vector2(0f, y - (val.fontSize * 0.3f));
+		float y = ((biomeName.text.Length > 0) ? biomeName.textBounds.min.y : 0f);
+		labelRect.anchoredPosition = new Vector2(0f, y - (biomeName.fontSize * 0.3f));
 		if (!_label.gameObject.activeSelf)
 		{
 			_label.gameObject.SetActive(value: true);
@@ -804,8 +801,8 @@ internal static class MapHover
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.Append("<b>").Append(land.Name).Append("</b>\n<size=80%>");
 		stringBuilder.Append(TerritoryText.L("$territory_map_owner", TerritoryState.DisplayName(land, land.Owner))).Append('\n');
-		bool flag = TerritoryState.Permitted(land);
-		stringBuilder.Append(TerritoryText.Paint(TerritoryText.L(flag ? "$territory_map_access" : "$territory_map_noaccess"), flag ? TerritoryText.Green : TerritoryText.Red));
+		bool permitted = TerritoryState.Permitted(land);
+		stringBuilder.Append(TerritoryText.Paint(TerritoryText.L(permitted ? "$territory_map_access" : "$territory_map_noaccess"), permitted ? TerritoryText.Green : TerritoryText.Red));
 		return stringBuilder.Append("</size>").ToString();
 	}
 
