@@ -56,18 +56,18 @@ namespace Territory
 
         internal static Land At(Vector3 position, bool main = false)
         {
-            Land[] array;
+            Land[] cell;
             // Example: x -10 falls in cell -1 because FloorToInt rounds down.
-            if (!TerritoryState.Grid.TryGetValue(TerritoryState.Cell(Mathf.FloorToInt(position.x / 64f), Mathf.FloorToInt(position.z / 64f)), out array))
+            if (!TerritoryState.Grid.TryGetValue(TerritoryState.Cell(Mathf.FloorToInt(position.x / CellSize), Mathf.FloorToInt(position.z / CellSize)), out cell))
             {
                 return null;
             }
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < cell.Length; i++)
             {
                 // The first containing land wins, and cells keep the list's priority order.
-                if (array[i].Contains(position, main))
+                if (cell[i].Contains(position, main))
                 {
-                    return array[i];
+                    return cell[i];
                 }
             }
             return null;
@@ -176,61 +176,60 @@ namespace Territory
         {
             // Reach is the larger of the outer half-size and the ground reach, plus 2. Example:
             // half 20, reach 30 gives 32.
-            Dictionary<string, ValueTuple<string, Vector3>> dictionary = Enumerable.ToDictionary<Land, string, ValueTuple<string, Vector3>>(Enumerable.Where<Land>(lands, (Land t) => t.Enabled), (Land t) => t.ID, (Land t) => new ValueTuple<string, Vector3>(TerritoryState.TerrainKey(t), new Vector3(t.Center.x, Math.Max(t.OuterHalfSize, t.GroundReach) + 2f, t.Center.z)), StringComparer.Ordinal);
-            List<Vector3> list = new List<Vector3>();
-            foreach (KeyValuePair<string, ValueTuple<string, Vector3>> pair in dictionary)
+            Dictionary<string, ValueTuple<string, Vector3>> terrain = Enumerable.ToDictionary<Land, string, ValueTuple<string, Vector3>>(Enumerable.Where<Land>(lands, (Land t) => t.Enabled), (Land t) => t.ID, (Land t) => new ValueTuple<string, Vector3>(TerritoryState.TerrainKey(t), new Vector3(t.Center.x, Math.Max(t.OuterHalfSize, t.GroundReach) + 2f, t.Center.z)), StringComparer.Ordinal);
+            List<Vector3> areas = new List<Vector3>();
+            foreach (KeyValuePair<string, ValueTuple<string, Vector3>> pair in terrain)
             {
-                ValueTuple<string, Vector3> valueTuple;
+                ValueTuple<string, Vector3> previous;
                 // A new or changed land refreshes its new area, and for a change also its old
                 // area.
-                if (!TerritoryState._terrain.TryGetValue(pair.Key, out valueTuple) || valueTuple.Item1 != pair.Value.Item1)
+                if (!TerritoryState._terrain.TryGetValue(pair.Key, out previous) || previous.Item1 != pair.Value.Item1)
                 {
-                    list.Add(pair.Value.Item2);
+                    areas.Add(pair.Value.Item2);
                     if (TerritoryState._terrain.ContainsKey(pair.Key))
                     {
-                        list.Add(valueTuple.Item2);
+                        areas.Add(previous.Item2);
                     }
                 }
             }
             // Disabled or removed lands refresh the area they used to cover.
-            foreach (KeyValuePair<string, ValueTuple<string, Vector3>> pair2 in TerritoryState._terrain)
+            foreach (KeyValuePair<string, ValueTuple<string, Vector3>> old in TerritoryState._terrain)
             {
-                if (!dictionary.ContainsKey(pair2.Key))
+                if (!terrain.ContainsKey(old.Key))
                 {
-                    list.Add(pair2.Value.Item2);
+                    areas.Add(old.Value.Item2);
                 }
             }
             // Highest Priority first, ties broken by ID; this order decides which land wins in
             // every lookup.
             TerritoryState.Lands = Enumerable.ToList<Land>(Enumerable.ThenBy<Land, string>(Enumerable.OrderByDescending<Land, float>(lands, (Land t) => t.Number("Priority")), (Land t) => t.ID, StringComparer.Ordinal));
             TerritoryState.Signature = TerritoryState.SignatureOf(TerritoryState.Lands);
-            TerritoryState._terrain = dictionary;
-            Dictionary<string, List<Land>> dictionary2 = new Dictionary<string, List<Land>>(StringComparer.Ordinal);
+            TerritoryState._terrain = terrain;
+            Dictionary<string, List<Land>> byFlag = new Dictionary<string, List<Land>>(StringComparer.Ordinal);
             foreach (Land land in Enumerable.Where<Land>(TerritoryState.Lands, (Land t) => t.Enabled))
             {
-                foreach (string text in land.Flags)
+                foreach (string flag in land.Flags)
                 {
-                    List<Land> list2;
-                    if (!dictionary2.TryGetValue(text, out list2))
+                    List<Land> flagged;
+                    if (!byFlag.TryGetValue(flag, out flagged))
                     {
-                        List<Land> list3 = new List<Land>();
-                        dictionary2[text] = list3;
-                        list2 = list3;
+                        flagged = new List<Land>();
+                        byFlag[flag] = flagged;
                     }
-                    list2.Add(land);
+                    flagged.Add(land);
                 }
             }
-            TerritoryState.ByFlag = dictionary2;
+            TerritoryState.ByFlag = byFlag;
             TerritoryState.Grid = TerritoryState.BuildGrid(TerritoryState.Lands);
             // Indexes must be rebuilt before the support cache is cleared, or it would refill from
             // old data.
             SupportCache.Clear();
-            if (list.Count > 0)
+            if (areas.Count > 0)
             {
                 TerrainRefresh.BiomesDirty = true;
                 if (TerritoryPlugin.LiveTerrainRefresh.Value && WorldGenerator.instance != null)
                 {
-                    TerrainRefresh.Apply(list);
+                    TerrainRefresh.Apply(areas);
                 }
             }
             OpenContainer.HideIfBlocked();
@@ -263,39 +262,38 @@ namespace Territory
         {
             // The x cell goes in the high 32 bits and the z cell in the low bits; casting through
             // uint keeps a negative z from flipping the x bits.
-            return (long)x << 32 ^ (long)((ulong)((uint)z));
+            return (long)x << 32 ^ (uint)z;
         }
 
         private static Dictionary<long, Land[]> BuildGrid(List<Land> lands)
         {
-            Dictionary<long, List<Land>> dictionary = new Dictionary<long, List<Land>>();
+            Dictionary<long, List<Land>> cells = new Dictionary<long, List<Land>>();
             foreach (Land land in lands)
             {
                 if (land.Enabled)
                 {
                     // Registers the land in every cell its outer square overlaps, edges included.
-                    int num = Mathf.FloorToInt((land.Center.x - land.OuterHalfSize) / 64f);
-                    int num2 = Mathf.FloorToInt((land.Center.x + land.OuterHalfSize) / 64f);
-                    int num3 = Mathf.FloorToInt((land.Center.z - land.OuterHalfSize) / 64f);
-                    int num4 = Mathf.FloorToInt((land.Center.z + land.OuterHalfSize) / 64f);
-                    for (int i = num; i <= num2; i++)
+                    int minX = Mathf.FloorToInt((land.Center.x - land.OuterHalfSize) / CellSize);
+                    int maxX = Mathf.FloorToInt((land.Center.x + land.OuterHalfSize) / CellSize);
+                    int minZ = Mathf.FloorToInt((land.Center.z - land.OuterHalfSize) / CellSize);
+                    int maxZ = Mathf.FloorToInt((land.Center.z + land.OuterHalfSize) / CellSize);
+                    for (int i = minX; i <= maxX; i++)
                     {
-                        for (int j = num3; j <= num4; j++)
+                        for (int j = minZ; j <= maxZ; j++)
                         {
                             long key = TerritoryState.Cell(i, j);
-                            List<Land> list;
-                            if (!dictionary.TryGetValue(key, out list))
+                            List<Land> cell;
+                            if (!cells.TryGetValue(key, out cell))
                             {
-                                List<Land> list2 = new List<Land>();
-                                dictionary[key] = list2;
-                                list = list2;
+                                cell = new List<Land>();
+                                cells[key] = cell;
                             }
-                            list.Add(land);
+                            cell.Add(land);
                         }
                     }
                 }
             }
-            return Enumerable.ToDictionary<KeyValuePair<long, List<Land>>, long, Land[]>(dictionary, (KeyValuePair<long, List<Land>> p) => p.Key, (KeyValuePair<long, List<Land>> p) => p.Value.ToArray());
+            return Enumerable.ToDictionary<KeyValuePair<long, List<Land>>, long, Land[]>(cells, (KeyValuePair<long, List<Land>> p) => p.Key, (KeyValuePair<long, List<Land>> p) => p.Value.ToArray());
         }
 
         internal static bool Permitted(Land land)
@@ -308,18 +306,18 @@ namespace Territory
             // An empty ID means there is no owner.
             if (id.Length == 0)
             {
-                return TerritoryText.L("$territory_owner_none", Array.Empty<string>());
+                return TerritoryText.L("$territory_owner_none");
             }
-            string text;
+            string online;
             // A live online name is preferred over a stored one, unless it is empty once cleaned.
-            if (TerritoryState.Online.TryGetValue(id, out text) && Land.CleanName(text).Length > 0)
+            if (TerritoryState.Online.TryGetValue(id, out online) && Land.CleanName(online).Length > 0)
             {
-                return Land.CleanName(text);
+                return Land.CleanName(online);
             }
-            string text2;
-            if (land.KnownNames.TryGetValue(id, out text2))
+            string known;
+            if (land.KnownNames.TryGetValue(id, out known))
             {
-                return text2;
+                return known;
             }
             return TerritoryText.L("$territory_player_unknown", new string[]
             {
