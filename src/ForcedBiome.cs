@@ -34,7 +34,7 @@ namespace Territory
         {
             Vector3 position = map.transform.position;
             // Heightmaps that no ForceBiome land touches are skipped before any per-vertex work.
-            if (!TerritoryState.TouchesBiome(position, (float)map.m_width * map.m_scale / 2f))
+            if (!TerritoryState.TouchesBiome(position, map.m_width * map.m_scale / 2f))
             {
                 return;
             }
@@ -45,19 +45,19 @@ namespace Territory
             {
                 return;
             }
-            bool flag = false;
+            bool changed = false;
             for (int i = 0; i < vertices.Length; i++)
             {
-                Vector3 vector = vertices[i] + position;
-                Land land = TerritoryState.BiomeAt(vector.x, vector.z);
+                Vector3 world = vertices[i] + position;
+                Land land = TerritoryState.BiomeAt(world.x, world.z);
                 if (land != null)
                 {
                     colors[i] = Heightmap.GetBiomeColor(land.Biome);
-                    flag = true;
+                    changed = true;
                 }
             }
             // The colours are written back only if at least one vertex changed.
-            if (flag)
+            if (changed)
             {
                 mesh.colors32 = colors;
             }

@@ -13,17 +13,17 @@ namespace Territory
         /// </summary>
         internal static bool Blocked(Vector3 position, string flag, Character actor, bool notify = true)
         {
-            if ((Object)actor != (Object)null && (Object)actor == (Object)Player.m_localPlayer && TerritoryState.Has(flag))
+            if (actor != null && actor == Player.m_localPlayer && TerritoryState.Has(flag))
             {
                 Land land = TerritoryState.At(position);
                 // A land without this flag, or one the local identity is permitted on, never
                 // blocks.
-                bool flag2 = land != null && land.On(flag) && !TerritoryState.Permitted(land);
-                if (flag2 && notify)
+                bool blocked = land != null && land.On(flag) && !TerritoryState.Permitted(land);
+                if (blocked && notify)
                 {
                     NoAccess.Show(position);
                 }
-                return flag2;
+                return blocked;
             }
             return false;
         }
@@ -48,7 +48,7 @@ namespace Territory
 
         internal static bool LocalFlag(Player player, string flag)
         {
-            return (Object)player == (Object)Player.m_localPlayer && (TerritoryRuntime.Current?.On(flag) ?? false);
+            return player == Player.m_localPlayer && (TerritoryRuntime.Current?.On(flag) ?? false);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Territory
         /// </summary>
         internal static float SpeedFactor(Player player)
         {
-            return ((Object)player == (Object)Player.m_localPlayer) ? (TerritoryRuntime.Current?.Number("MovementSpeedMultiplier") ?? 1f) : 1f;
+            return (player == Player.m_localPlayer) ? (TerritoryRuntime.Current?.Number("MovementSpeedMultiplier") ?? 1f) : 1f;
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Territory
         /// </summary>
         internal static bool Fuel(Component obj, ZNetView view)
         {
-            return (Object)view != (Object)null && view.IsValid() && view.IsOwner() && Rules.Flag(obj, "InfiniteFuel");
+            return view != null && view.IsValid() && view.IsOwner() && Rules.Flag(obj, "InfiniteFuel");
         }
     }
 }

@@ -44,12 +44,12 @@ namespace Territory
             {
                 TerritoryRuntime.LoadBundle();
             }
-            if ((Object)_instance == (Object)null)
+            if (_instance == null)
             {
                 _instance = new GameObject("Territory Runtime").AddComponent<TerritoryRuntime>();
                 // Presence is re-checked every 0.5 seconds, in addition to the event-driven
                 // Reevaluate calls.
-                _instance.InvokeRepeating("Recheck", 0.5f, 0.5f);
+                _instance.InvokeRepeating("Recheck", PresenceInterval, PresenceInterval);
             }
             TerritoryRuntime.Apply();
         }
@@ -93,7 +93,7 @@ namespace Territory
 
         internal static void Apply()
         {
-            if ((Object)TerritoryRuntime._instance == (Object)null)
+            if (TerritoryRuntime._instance == null)
             {
                 return;
             }
@@ -107,14 +107,14 @@ namespace Territory
         private void SyncTotems()
         {
             // Copies the keys first because entries are removed while iterating.
-            string[] array = Enumerable.ToArray<string>(this._totems.Keys);
+            string[] ids = Enumerable.ToArray<string>(this._totems.Keys);
             int i = 0;
-            while (i < array.Length)
+            while (i < ids.Length)
             {
-                if (TerritoryState.Get(array[i])?.Enabled != true)
+                if (TerritoryState.Get(ids[i])?.Enabled != true)
                 {
-                    Object.Destroy(this._totems[array[i]]);
-                    this._totems.Remove(array[i]);
+                    Object.Destroy(this._totems[ids[i]]);
+                    this._totems.Remove(ids[i]);
                 }
                 i++;
             }
@@ -132,16 +132,16 @@ namespace Territory
                 if (!this._totems.TryGetValue(land.ID, out gameObject) || !gameObject)
                 {
                     gameObject = Object.Instantiate<GameObject>(TerritoryRuntime._prefab, base.transform);
-                    ((Object)gameObject).name = "RD_totem_territory_" + land.ID;
+                    gameObject.name = "RD_totem_territory_" + land.ID;
                     gameObject.AddComponent<TerritoryTotem>().ID = land.ID;
                     // Puts the totem on the piece layer, presumably so it can be hovered like a
                     // building piece; skipped if that layer does not exist.
-                    int num = LayerMask.NameToLayer("piece");
-                    if (num >= 0)
+                    int layer = LayerMask.NameToLayer("piece");
+                    if (layer >= 0)
                     {
                         foreach (Transform transform in gameObject.GetComponentsInChildren<Transform>(true))
                         {
-                            ((Component)transform).gameObject.layer = num;
+                            transform.gameObject.layer = layer;
                         }
                     }
                     this._totems[land.ID] = gameObject;
@@ -152,12 +152,12 @@ namespace Territory
 
         internal static Vector3 TotemPosition(Land land)
         {
-            float num;
+            float loaded;
             // Totem height comes from the forced ground height, else the loaded heightmap, else
             // the world generator, else 0.
-            float num2 = land.On("ForceGroundHeight") ? land.Number("GroundHeight") : ((Heightmap.GetHeight(land.Center, out num) ? num : ((WorldGenerator.instance != null) ? WorldGenerator.instance.GetHeight(land.Center) : 0f)));
+            float ground = land.On("ForceGroundHeight") ? land.Number("GroundHeight") : ((Heightmap.GetHeight(land.Center, out loaded) ? loaded : ((WorldGenerator.instance != null) ? WorldGenerator.instance.GetHeight(land.Center) : 0f)));
             // Sits 0.1 above the ground. Example: ground 30 gives y 30.1.
-            return land.Center + Vector3.up * (num2 + 0.1f);
+            return land.Center + Vector3.up * (ground + 0.1f);
         }
 
         /// <summary>
@@ -165,14 +165,14 @@ namespace Territory
         /// </summary>
         internal static void TerrainChanged(Heightmap map)
         {
-            if ((Object)TerritoryRuntime._instance == (Object)null)
+            if (TerritoryRuntime._instance == null)
             {
                 return;
             }
             foreach (KeyValuePair<string, GameObject> pair in TerritoryRuntime._instance._totems)
             {
                 Land land = TerritoryState.Get(pair.Key);
-                if (land != null && (Object)Heightmap.FindHeightmap(land.Center) == (Object)map)
+                if (land != null && Heightmap.FindHeightmap(land.Center) == map)
                 {
                     pair.Value.transform.position = TerritoryRuntime.TotemPosition(land);
                 }
@@ -181,7 +181,7 @@ namespace Territory
 
         internal static void Reevaluate()
         {
-            if ((Object)TerritoryRuntime._instance != (Object)null)
+            if (TerritoryRuntime._instance != null)
             {
                 TerritoryRuntime._instance.Evaluate();
             }
@@ -196,13 +196,13 @@ namespace Territory
         {
             Player localPlayer = Player.m_localPlayer;
             // A missing or dead player counts as being in no land.
-            if ((Object)localPlayer == (Object)null || ((Character)localPlayer).IsDead())
+            if (localPlayer == null || localPlayer.IsDead())
             {
                 this.Change(null);
                 return;
             }
             BiomeLockBypass.Link();
-            Land land = TerritoryState.At(((Component)localPlayer).transform.position);
+            Land land = TerritoryState.At(localPlayer.transform.position);
             if (land != null && land.On("PushAway") && !TerritoryState.Permitted(land))
             {
                 // The returned land is wherever the player ends up, possibly another zone.
@@ -216,35 +216,35 @@ namespace Territory
         /// </summary>
         private static Land PushAway(Player player, Land land)
         {
-            Vector3 position = ((Component)player).transform.position;
+            Vector3 position = player.transform.position;
             Vector3 center = land.Center;
-            float num = position.x - center.x;
-            float num2 = position.z - center.z;
+            float dx = position.x - center.x;
+            float dz = position.z - center.z;
             // Example: outer half-size 20, radius 0.5 gives a distance of 20.75 from the centre.
-            float num3 = land.OuterHalfSize + ((Character)player).GetRadius() + 0.25f;
-            if (Math.Abs(num) >= Math.Abs(num2))
+            float distance = land.OuterHalfSize + player.GetRadius() + 0.25f;
+            if (Math.Abs(dx) >= Math.Abs(dz))
             {
-                position.x = center.x + ((num >= 0f) ? num3 : (-num3));
+                position.x = center.x + ((dx >= 0f) ? distance : (-distance));
             }
             else
             {
-                position.z = center.z + ((num2 >= 0f) ? num3 : (-num3));
+                position.z = center.z + ((dz >= 0f) ? distance : (-distance));
             }
-            float num4;
-            if (Heightmap.GetHeight(position, out num4))
+            float ground;
+            if (Heightmap.GetHeight(position, out ground))
             {
                 // Lifts the player only when the new spot's ground is higher, so they are not
                 // pushed under the terrain.
-                position.y = Mathf.Max(position.y, num4 + 0.1f);
+                position.y = Mathf.Max(position.y, ground + 0.1f);
             }
-            ((Component)player).transform.position = position;
-            Rigidbody component = ((Component)player).GetComponent<Rigidbody>();
-            if (component != null)
+            player.transform.position = position;
+            Rigidbody body = player.GetComponent<Rigidbody>();
+            if (body != null)
             {
-                component.position = position;
+                body.position = position;
                 // The rigidbody is moved too and its velocity cleared, or physics would carry the
                 // player back in.
-                component.linearVelocity = Vector3.zero;
+                body.linearVelocity = Vector3.zero;
             }
             TerritoryHud.Notice(TerritoryText.L("$territory_denied", new string[]
             {
@@ -261,12 +261,12 @@ namespace Territory
             }
             // Compares IDs, not instances, because a land rebuilt by a sync is a new object with
             // the same ID; in that case no banner is shown.
-            bool flag = ((TerritoryRuntime.Current != null) ? TerritoryRuntime.Current.ID : null) != ((next != null) ? next.ID : null);
+            bool entered = TerritoryRuntime.Current?.ID != next?.ID;
             TerritoryRuntime.Current = next;
             TerritoryMap.ShowName(next);
             // Banners are at least 3 seconds apart, so moving back and forth along a border does
             // not spam them.
-            if (next != null && flag && Time.time - this._lastBanner > 3f)
+            if (next != null && entered && Time.time - this._lastBanner > BannerCooldown)
             {
                 EntryBanner.Show(next.Name);
                 this._lastBanner = Time.time;
@@ -276,7 +276,7 @@ namespace Territory
         internal static void Reset()
         {
             TerritoryRuntime.Current = null;
-            if ((Object)TerritoryRuntime._instance != (Object)null)
+            if (TerritoryRuntime._instance != null)
             {
                 TerritoryRuntime._instance.CancelInvoke();
                 Object.Destroy(TerritoryRuntime._instance.gameObject);

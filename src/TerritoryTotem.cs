@@ -1,6 +1,4 @@
-using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Territory
 {
@@ -15,7 +13,7 @@ namespace Territory
         {
             Land land = TerritoryState.Get(this.ID);
             // Falls back to the generic menu title when the land is gone.
-            return ((land != null) ? land.Name : null) ?? TerritoryText.L("$territory_menu_title", Array.Empty<string>());
+            return land?.Name ?? TerritoryText.L("$territory_menu_title");
         }
 
         public string GetHoverText()
@@ -25,7 +23,7 @@ namespace Territory
             {
                 return this.GetHoverName();
             }
-            return this.GetHoverName() + "\n" + TerritoryText.L("[<color=yellow><b>$KEY_Use</b></color>] $territory_hover_open", Array.Empty<string>());
+            return this.GetHoverName() + "\n" + TerritoryText.L("[<color=yellow><b>$KEY_Use</b></color>] $territory_hover_open");
         }
 
         public float GetHoverOffset()
@@ -36,7 +34,7 @@ namespace Territory
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             // Holding the key, or use by anyone other than the local player, is ignored.
-            if (hold || (Object)user != (Object)Player.m_localPlayer)
+            if (hold || user != Player.m_localPlayer)
             {
                 return false;
             }
@@ -47,7 +45,7 @@ namespace Territory
             }
             if (!TerritoryMenu.CanOpen(land))
             {
-                TerritoryHud.Notice(TerritoryText.L("$territory_err_notowner", Array.Empty<string>()));
+                TerritoryHud.Notice(TerritoryText.L("$territory_err_notowner"));
                 return false;
             }
             TerritoryMenu.Open(this.ID);
