@@ -21,15 +21,15 @@ static class HeightmapBuilder_Build_CornerBiomes
         // Builder data may be missing or hold fewer than four corners; then nothing is overridden.
         if (data?.m_cornerBiomes == null || data.m_cornerBiomes.Length < 4) return;
         float extent = data.m_width * data.m_scale;
-        // Despite its name this is the map's lower-left corner: extent 64 at center 100 gives 68.
-        Vector3 center = data.m_center - new Vector3(extent / 2, 0, extent / 2);
+        // The map's lower-left corner: extent 64 at center 100 gives 68.
+        Vector3 corner = data.m_center - new Vector3(extent / 2, 0, extent / 2);
         for (int i = 0; i < 4; i++)
         {
             // Odd indices take the right edge and indices 2 and 3 the far edge: 0 lower-left, 1
             // lower-right, 2 upper-left, 3 upper-right.
             BiomeSector sector = ForcedBiome.Sector(
-                center.x + ((i % 2) == 1 ? extent : 0),
-                center.z + (i >= 2 ? extent : 0));
+                corner.x + ((i % 2) == 1 ? extent : 0),
+                corner.z + (i >= 2 ? extent : 0));
             if (sector != null) data.m_cornerBiomes[i] = sector.Biome;
         }
     }

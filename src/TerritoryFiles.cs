@@ -38,8 +38,8 @@ internal static class TerritoryFiles {
         throw new FormatException($"Duplicate territory ID: {land.ID}");
       lands.Add(land);
     }
-    if (lands.Count > 512)
-      throw new FormatException($"Maximum {512} territories supported.");
+    if (lands.Count > Schema.MaxTerritories)
+      throw new FormatException($"Maximum {Schema.MaxTerritories} territories supported.");
     return lands;
   }
 

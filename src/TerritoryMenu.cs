@@ -229,7 +229,7 @@ namespace Territory
             Player player = Player.m_localPlayer;
             Land land = TerritoryState.Get(_id);
             if (player == null || player.IsDead() || land == null || !land.Enabled || !CanOpen(land)) Close();
-            else if (Vector3.Distance(player.transform.position, TerritoryRuntime.TotemPosition(land)) > 8f)
+            else if (Vector3.Distance(player.transform.position, TerritoryRuntime.TotemPosition(land)) > TerritoryNet.MaxDistance)
             { Close(); TerritoryHud.Notice(TerritoryText.L("$territory_menu_toofar")); }
             else if (_noticeUntil > 0f && Time.time >= _noticeUntil) SetStatus("", TerritoryText.Gold);
         }
@@ -354,7 +354,7 @@ namespace Territory
             // show up in the field.
             if (_nameDraft == land.Name) _nameDraft = null;
             RectTransform row = Row(_content, 44f, 10f);
-            TMP_InputField input = Input(row, "NameInput", _nameDraft ?? land.Name, TerritoryText.L("$territory_name_placeholder"), 24);
+            TMP_InputField input = Input(row, "NameInput", _nameDraft ?? land.Name, TerritoryText.L("$territory_name_placeholder"), Land.MaxName);
             Button save = Button(row, "SaveName", TerritoryText.L("$territory_save"), () => SaveName(input.text), 140f);
             save.interactable = CanSave(land, input.text);
             // Each keystroke is stored in _nameDraft, so a rebuild caused by a network update
@@ -650,7 +650,7 @@ namespace Territory
                 gameObject = UnityEngine.Object.Instantiate(source.gameObject, parent, false);
                 foreach (UIGamePad gamePad in gameObject.GetComponentsInChildren<UIGamePad>(true)) { gamePad.enabled = false; UnityEngine.Object.Destroy(gamePad); }
                 // Rich text is off so player names in the labels cannot insert markup.
-                foreach (TMP_Text text2 in gameObject.GetComponentsInChildren<TMP_Text>(true)) { text2.text = text; text2.richText = false; text2.fontSize = fontSize; text2.textWrappingMode = TextWrappingModes.NoWrap; }
+                foreach (TMP_Text label in gameObject.GetComponentsInChildren<TMP_Text>(true)) { label.text = text; label.richText = false; label.fontSize = fontSize; label.textWrappingMode = TextWrappingModes.NoWrap; }
             }
             else
             {

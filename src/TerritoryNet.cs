@@ -158,11 +158,11 @@ namespace Territory
             if (paintChanged && (!land.On("CustomPaint") || !Schema.GroundPaints.Contains(paint))) throw new TerritoryError("$territory_err_denied");
             // The setting is in minutes; negative values count as zero. For example 1.5 gives a
             // 90-second wait between terrain changes on one land.
-            float now = Time.realtimeSinceStartup, defaultCooldown = Mathf.Max(0, TerritoryPlugin.OwnerTerrainCooldown.Value) * 60;
-            if (!admin && LastTerrainChange.TryGetValue(land.ID, out float previous) && now - previous < defaultCooldown) {
+            float now = Time.realtimeSinceStartup, cooldown = Mathf.Max(0, TerritoryPlugin.OwnerTerrainCooldown.Value) * 60;
+            if (!admin && LastTerrainChange.TryGetValue(land.ID, out float previous) && now - previous < cooldown) {
                 // Seconds are rounded up, then split into minutes and two-digit seconds; 125
                 // seconds left gives "2" and "05".
-                int remaining = Mathf.CeilToInt(defaultCooldown - (now - previous));
+                int remaining = Mathf.CeilToInt(cooldown - (now - previous));
                 throw new TerritoryError("$territory_err_cooldown", (remaining / 60).ToString(), (remaining % 60).ToString("00"));
             }
             var updated = land.With("Biome", biome.ToString()).With("GroundPaint", paint);
@@ -203,15 +203,15 @@ namespace Territory
             if (IsServer) {
                 peer.m_rpc.Register<ZPackage>(CommandRPC, Command);
                 peer.m_rpc.Register<string>(HelloRPC, (rpc, version) => {
-                    // Only a peer that sent exactly "1.0.3" is marked verified; Accept refuses
+                    // Only a peer that sent exactly this version is marked verified; Accept refuses
                     // every peer that was not.
-                    if (version == "1.0.3") Verified.Add(rpc);
-                    else { TerritoryPlugin.Log.LogWarning("Peer rejected: Territory 1.0.3 is required."); rpc.Invoke("Error", 3); }
+                    if (version == TerritoryPlugin.Version) Verified.Add(rpc);
+                    else { TerritoryPlugin.Log.LogWarning("Peer rejected: Territory " + TerritoryPlugin.Version + " is required."); rpc.Invoke("Error", 3); }
                 });
             }
             else {
                 peer.m_rpc.Register<ZPackage>(NoticeRPC, ReceiveNotice);
-                peer.m_rpc.Invoke(HelloRPC, "1.0.3");
+                peer.m_rpc.Invoke(HelloRPC, TerritoryPlugin.Version);
             }
         }
 
@@ -219,7 +219,7 @@ namespace Territory
             // Clients and verified peers pass; otherwise returning false stops the game from
             // handling this peer's info.
             if (!IsServer || Verified.Contains(rpc)) return true;
-            TerritoryPlugin.Log.LogWarning("Peer rejected: Territory 1.0.3 is missing or mismatched.");
+            TerritoryPlugin.Log.LogWarning("Peer rejected: Territory " + TerritoryPlugin.Version + " is missing or mismatched.");
             rpc.Invoke("Error", 3); return false;
         }
         internal static void Forget(ZNetPeer peer) { LastRequest.Remove(peer.m_rpc); Verified.Remove(peer.m_rpc); }
@@ -245,7 +245,7 @@ namespace Territory
             if (TerritoryPlugin.StateSync == null) return;
             // The snapshot layout, a version string, lands, then players, must match what
             // OnStateSynced reads in the same order.
-            var pkg = new ZPackage(); pkg.Write("1.0.3"); pkg.Write(TerritoryState.Lands.Count);
+            var pkg = new ZPackage(); pkg.Write(TerritoryPlugin.Version); pkg.Write(TerritoryState.Lands.Count);
             foreach (var land in TerritoryState.Lands) land.Write(pkg);
             pkg.Write(TerritoryState.Online.Count);
             foreach (var player in TerritoryState.Online) { pkg.Write(player.Key); pkg.Write(player.Value); pkg.Write(TerritoryState.Admins.Contains(player.Key)); }
@@ -289,10 +289,10 @@ namespace Territory
             if (IsServer || value.Length == 0) return;
             try {
                 var pkg = new ZPackage(Convert.FromBase64String(value));
-                if (pkg.ReadString() != "1.0.3") throw new FormatException("Server/client Territory versions differ.");
+                if (pkg.ReadString() != TerritoryPlugin.Version) throw new FormatException("Server/client Territory versions differ.");
                 // Counts are limited to 0..512 so a damaged snapshot cannot cause a huge
                 // allocation.
-                int count = pkg.ReadInt(); if (count < 0 || count > 512) throw new FormatException("Invalid territory count.");
+                int count = pkg.ReadInt(); if (count < 0 || count > Schema.MaxTerritories) throw new FormatException("Invalid territory count.");
                 var received = new List<Land>(); for (int i = 0; i < count; i++) received.Add(Land.Read(pkg));
                 // Duplicate IDs cause the whole snapshot to be rejected before any state changes.
                 if (received.Select(l => l.ID).Distinct(StringComparer.Ordinal).Count() != received.Count) throw new FormatException("Duplicate territory ID.");
